@@ -97,7 +97,7 @@ namespace EbiEbi
             }
         }
 
-        private static void GetImageBytes(EvidenceItem item, bool showMarker,
+        internal static void GetImageBytes(EvidenceItem item, bool showMarker,
                                           out byte[] bytes, out int targetW, out int targetH)
         {
             if (showMarker)

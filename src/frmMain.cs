@@ -325,13 +325,25 @@ namespace EbiEbi
 			Shown -= FrmMain_Shown_ApplyLayout;
 
 			// サムネイル関連のサイズを、実際に配置されたモニタの DPI に合わせる
+			try
+			{
+				FollowDeviceDpi();
+			}
+			catch (MissingMethodException)
+			{
+				// Mono の WinForms には DeviceDpi / DpiChanged が無い。起動時の DPI のまま使う
+			}
+
+			ApplyLayoutMode();
+			splitMain.SplitterMoved += SplitMain_SplitterMoved;
+		}
+
+		private void FollowDeviceDpi()
+		{
 			ucThumbnail.SetDeviceDpi(DeviceDpi);
 			// DeviceDpi is read after the saved window position was restored, so it belongs to the
 			// monitor the form actually opened on.
 			DpiChanged += (s, ev) => ucThumbnail.SetDeviceDpi(ev.DeviceDpiNew);
-
-			ApplyLayoutMode();
-			splitMain.SplitterMoved += SplitMain_SplitterMoved;
 		}
 
 		/// <summary>
