@@ -9,14 +9,15 @@
  *  - RegisterHotKey / UnregisterHotKey: the chord, seen in the same input, posts WM_HOTKEY to the
  *    registered window as Mono's own posted-message ClientMessage (the key is not swallowed);
  *  - window lookups answered from X (WindowFromPoint, GetAncestor, GetWindowRect,
- *    GetWindowThreadProcessId through _NET_WM_PID, foreground window through the input focus).
+ *    GetWindowThreadProcessId through the X-Resource extension, foreground window through the
+ *    input focus).
  *    X has no disabled windows, so IsWindowEnabled is true for any existing window.
  */
 #include <X11/Xlib.h>
-#include <X11/Xatom.h>
 #include <X11/XKBlib.h>
 #include <X11/keysym.h>
 #include <X11/extensions/record.h>
+#include <X11/extensions/XRes.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -402,24 +403,20 @@ EXPORT int GetWindowRect(intptr_t hwnd, RECT *rect)
     return ok;
 }
 
-/* The process id from _NET_WM_PID on the window or one of its ancestors; returns a thread id (1) or 0. */
+/* The id of the process that made the window, through the X-Resource extension; returns a thread id (1) or 0. */
 EXPORT uint32_t GetWindowThreadProcessId(intptr_t hwnd, uint32_t *pid)
 {
     uint32_t found = 0;
     pthread_mutex_lock(&g_lock);
-    if (dpy()) {
-        Atom prop = XInternAtom(g_dpy, "_NET_WM_PID", False);
-        Window root = DefaultRootWindow(g_dpy);
-        for (Window w = (Window)hwnd; w && w != root && !found; w = parent_of(w)) {
-            Atom type;
-            int format;
-            unsigned long n, after;
-            unsigned char *data = NULL;
-            if (XGetWindowProperty(g_dpy, w, prop, 0, 1, False, XA_CARDINAL, &type, &format, &n, &after, &data) == Success &&
-                data && n == 1 && format == 32)
-                found = (uint32_t)*(unsigned long *)data;
-            if (data) XFree(data);
+    XResClientIdSpec spec = { (XID)hwnd, XRES_CLIENT_ID_PID_MASK };
+    long n = 0;
+    XResClientIdValue *ids = NULL;
+    if (dpy() && hwnd && XResQueryClientIds(g_dpy, 1, &spec, &n, &ids) == Success) {
+        for (long i = 0; i < n && !found; i++) {
+            pid_t p = XResGetClientPid(&ids[i]);
+            if (p > 0) found = (uint32_t)p;
         }
+        XResClientIdsDestroy(n, ids);
     }
     pthread_mutex_unlock(&g_lock);
     if (pid) *pid = found;
