@@ -327,9 +327,9 @@ namespace EbiEbi
 			// サムネイル関連のサイズを、実際に配置されたモニタの DPI に合わせる
 			try
 			{
-				FollowDeviceDpi();
+				DeviceDpiFollower.Follow(this);
 			}
-			catch (MissingMethodException)
+			catch (Exception ex) when (ex is MissingMethodException || ex is TypeLoadException)
 			{
 				// Mono の WinForms には DeviceDpi / DpiChanged が無い。起動時の DPI のまま使う
 			}
@@ -338,12 +338,18 @@ namespace EbiEbi
 			splitMain.SplitterMoved += SplitMain_SplitterMoved;
 		}
 
-		private void FollowDeviceDpi()
+		/// <summary>
+		/// DeviceDpi / DpiChanged を使う部分。無い環境（Mono）でも frmMain の他のラムダを巻き込まないよう別クラスに置く
+		/// </summary>
+		private static class DeviceDpiFollower
 		{
-			ucThumbnail.SetDeviceDpi(DeviceDpi);
-			// DeviceDpi is read after the saved window position was restored, so it belongs to the
-			// monitor the form actually opened on.
-			DpiChanged += (s, ev) => ucThumbnail.SetDeviceDpi(ev.DeviceDpiNew);
+			public static void Follow(Form form)
+			{
+				ucThumbnail.SetDeviceDpi(form.DeviceDpi);
+				// DeviceDpi is read after the saved window position was restored, so it belongs to the
+				// monitor the form actually opened on.
+				form.DpiChanged += (s, ev) => ucThumbnail.SetDeviceDpi(ev.DeviceDpiNew);
+			}
 		}
 
 		/// <summary>
