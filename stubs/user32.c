@@ -10,10 +10,10 @@
  *    registered window as Mono's own posted-message ClientMessage (the key is not swallowed);
  *  - window lookups answered from X (WindowFromPoint, GetAncestor, GetWindowRect,
  *    GetWindowThreadProcessId through the X-Resource extension, foreground window through the
- *    input focus).
- *    X has no disabled windows, so IsWindowEnabled is true for any existing window.
+ *    input focus, IsWindowEnabled through the transient windows that stand for modal dialogs).
  */
 #include <X11/Xlib.h>
+#include <X11/Xutil.h>
 #include <X11/XKBlib.h>
 #include <X11/keysym.h>
 #include <X11/extensions/record.h>
@@ -448,12 +448,25 @@ EXPORT int SetForegroundWindow(intptr_t hwnd)
     return ok;
 }
 
+/* X has no disabled windows: a window counts as disabled while a mapped window is transient for
+ * its top-level, as a Windows owner is while its modal dialog is open. */
 EXPORT int IsWindowEnabled(intptr_t hwnd)
 {
-    int ok = 0;
+    int enabled = 0;
     pthread_mutex_lock(&g_lock);
     XWindowAttributes a;
-    if (dpy() && hwnd) ok = XGetWindowAttributes(g_dpy, (Window)hwnd, &a) != 0;
+    if (dpy() && hwnd && XGetWindowAttributes(g_dpy, (Window)hwnd, &a)) {
+        Window top = toplevel_of((Window)hwnd), root, parent, *children = NULL, owner;
+        unsigned n = 0;
+        enabled = 1;
+        if (XQueryTree(g_dpy, DefaultRootWindow(g_dpy), &root, &parent, &children, &n)) {
+            for (unsigned i = 0; i < n && enabled; i++)
+                if (XGetWindowAttributes(g_dpy, children[i], &a) && a.map_state == IsViewable &&
+                    XGetTransientForHint(g_dpy, children[i], &owner) && owner == top)
+                    enabled = 0;
+            if (children) XFree(children);
+        }
+    }
     pthread_mutex_unlock(&g_lock);
-    return ok;
+    return enabled;
 }
