@@ -23,7 +23,7 @@ namespace EbiEbi
             StartPosition = FormStartPosition.CenterParent;
             Font = new Font("Yu Gothic UI", 9f);
             Icon = clsTheme.LoadAppIcon();
-            ClientSize = new Size(340, 150);
+            ClientSize = new Size(420, 150);
 
             Label lblName = new Label
             {
@@ -48,7 +48,7 @@ namespace EbiEbi
             {
                 Text = "OK",
                 Size = new Size(90, 30),
-                Location = new Point(234, 108),
+                Location = new Point(314, 108),
                 DialogResult = DialogResult.OK,
             };
 

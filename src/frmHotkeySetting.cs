@@ -43,7 +43,7 @@ namespace EbiEbi
 
             Label lblDescription = new Label
             {
-                Text = description + "\n設定したいキーの組み合わせ（Ctrl / Alt / Shift + キー）を押してください。",
+                Text = description + "\n設定するキー（Ctrl / Alt / Shift と組み合わせ可）を押してください。",
                 Location = new Point(12, 12),
                 Size = new Size(396, 40),
             };
