@@ -46,5 +46,34 @@ namespace EbiEbi.Tests
             File.WriteAllText(Path.Combine(dir, "session.json"), "{ broken");
             Assert.ThrowsAny<Exception>(() => clsSession.Load(dir));
         }
+            [Fact]
+        public void MainWindowLoadSession_ShowsCardsAndContinuesAfterHighestFileNumber()
+        {
+            TestUtil.UseFreshSettings();
+            string dir = TestUtil.NewTempDir();
+            string a = Path.Combine(dir, "originals", "000002.png");
+            string b = Path.Combine(dir, "originals", "000005.png");
+            TestUtil.WritePng(a, 64, 48, Color.Red);
+            TestUtil.WritePng(b, 64, 48, Color.Blue);
+            TestUtil.WritePng(Path.Combine(dir, "originals", "_tmp_000009.png"), 8, 8, Color.Green);
+            clsSession.Save(dir, "EbiEbi_x", DateTime.Now, new List<EvidenceItem>
+            {
+                TestUtil.Item(1, b, ClickType.Left, "first"),
+                TestUtil.Item(2, a, ClickType.Right, "second"),
+            });
+            File.WriteAllText(Path.Combine(dir, "save_name.txt"), "保存A");
+
+            using (frmMain form = new frmMain())
+            {
+                TestUtil.Call(form, "LoadSession", dir);
+
+                var items = TestUtil.Field<List<EvidenceItem>>(form, "m_lstItems");
+                Assert.Equal(new[] { "first", "second" }, items.ConvertAll(x => x.Memo));
+                Assert.Equal(2, TestUtil.Field<Dictionary<EvidenceItem, ucThumbnail>>(form, "m_dictThumbs").Count);
+                Assert.Equal(9, TestUtil.Field<int>(form, "m_captureSeq"));
+                Assert.Equal("保存A", TestUtil.Field<string>(form, "m_strSaveName"));
+                Assert.Same(items[0], TestUtil.Field<EvidenceItem>(form, "m_currentItem"));
+            }
+        }
     }
 }
