@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Text;
 
 namespace EbiEbi
@@ -17,7 +16,7 @@ namespace EbiEbi
                                   IProgress<ExportProgress> progress = null)
         {
             if (opts == null) opts = new clsExportOptions();
-            string title = WebUtility.HtmlEncode(sessionId ?? "EbiEbi");
+            string title = Encode(sessionId ?? "EbiEbi");
 
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("<!DOCTYPE html>");
@@ -42,7 +41,7 @@ namespace EbiEbi
 
                 clsWordExport.GetImageBytes(item, opts.IncludeMarker, out byte[] bytes, out int imgW, out int imgH);
                 // メモは改行を <br> にして残す
-                string memo = WebUtility.HtmlEncode((item.Memo ?? string.Empty).Replace("\r\n", "\n")).Replace("\n", "<br>");
+                string memo = Encode((item.Memo ?? string.Empty).Replace("\r\n", "\n")).Replace("\n", "<br>");
 
                 sb.Append("<tr><td class=\"no\">" + item.No + "</td>");
                 sb.Append("<td><img alt=\"No." + item.No + "\" width=\"" + imgW + "\" height=\"" + imgH +
@@ -60,6 +59,12 @@ namespace EbiEbi
             sb.AppendLine("</table>");
             sb.AppendLine("</body></html>");
             File.WriteAllText(outputPath, sb.ToString(), new UTF8Encoding(false));
+        }
+
+        /// <summary>HTML の特殊文字だけを置き換える（日本語はそのまま残す）</summary>
+        private static string Encode(string text)
+        {
+            return text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
         }
     }
 }
