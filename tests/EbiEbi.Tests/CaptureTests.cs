@@ -90,5 +90,33 @@ namespace EbiEbi.Tests
                 Assert.True(File.Exists(p1) && File.Exists(foreign));
             }
         }
+            [Fact]
+        public void MainWindowClick_CapturesInsideTheRegionOnlyAndNotWhilePaused()
+        {
+            TestUtil.UseFreshSettings();
+            string dir = TestUtil.NewTempDir();
+            using (frmMain form = new frmMain())
+            {
+                TestUtil.SetField(form, "m_strSessionDir", dir);
+                TestUtil.SetField(form, "m_captureRegion", (Rectangle?)new Rectangle(100, 50, 80, 60));
+                var items = TestUtil.Field<List<EvidenceItem>>(form, "m_lstItems");
+
+                TestUtil.Call(form, "OnHookClick", null, new ClickEventArgs((nint)1, 300, 300, ClickType.Left));
+                TestUtil.SetField(form, "m_keyHeld", true);
+                TestUtil.Call(form, "OnHookClick", null, new ClickEventArgs((nint)1, 120, 70, ClickType.Left));
+                Assert.Empty(items);
+
+                TestUtil.SetField(form, "m_keyHeld", false);
+                TestUtil.Call(form, "OnHookClick", null, new ClickEventArgs((nint)1, 120, 70, ClickType.Right));
+                TestUtil.Call(form, "WaitPendingSaves");
+
+                EvidenceItem item = Assert.Single(items);
+                Assert.Equal((1, ClickType.Right, 20, 20), (item.No, item.Type, item.MarkerX, item.MarkerY));
+                Assert.Equal(Path.Combine(dir, "originals", "000001.png"), item.OriginalPath);
+                using (Bitmap png = new Bitmap(new MemoryStream(File.ReadAllBytes(item.OriginalPath))))
+                    Assert.Equal(new Size(80, 60), png.Size);
+                Assert.Single(clsSession.Load(dir).Items);
+            }
+        }
     }
 }
