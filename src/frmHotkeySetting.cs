@@ -92,6 +92,7 @@ namespace EbiEbi
             Controls.Add(btnDefault);
             Controls.Add(btnOk);
             Controls.Add(btnCancel);
+            CancelButton = btnCancel;
             Load += (s, e) => clsTheme.Apply(this);
             ResumeLayout(false);
 
@@ -105,10 +106,13 @@ namespace EbiEbi
         }
 
         /// <summary>
-        /// Enter / Esc / Tab も含めて、押されたキーを設定候補として受け取る（ボタンはマウスで押す）
+        /// Enter / Tab も含めて、押されたキーを設定候補として受け取る（Esc だけは取り消し）
         /// </summary>
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
+            if (keyData == Keys.Escape)
+                return base.ProcessCmdKey(ref msg, keyData);
+
             Keys key = keyData & Keys.KeyCode;
             bool ctrl = (keyData & Keys.Control) != 0;
             bool alt = (keyData & Keys.Alt) != 0;
