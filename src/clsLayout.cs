@@ -57,12 +57,11 @@ namespace EbiEbi
     {
         public static void Apply(Form form)
         {
-            string[] parts = (clsSettings.Get("WindowBounds") ?? string.Empty).Split(',');
-            if (parts.Length != 4 || !parts.All(x => int.TryParse(x, out _)))
+            Rectangle? saved = clsSettings.GetRectangle("WindowBounds");
+            if (saved == null)
                 return;
 
-            int[] v = parts.Select(int.Parse).ToArray();
-            Rectangle bounds = new Rectangle(v[0], v[1], v[2], v[3]);
+            Rectangle bounds = saved.Value;
             // モニタ構成が変わって画面の外になった位置には戻さない
             if (bounds.Width <= 0 || bounds.Height <= 0 ||
                 !Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(bounds)))
@@ -77,8 +76,7 @@ namespace EbiEbi
         public static void Save(Form form)
         {
             // 最大化・最小化中は元のサイズを保存する
-            Rectangle r = form.WindowState == FormWindowState.Normal ? form.Bounds : form.RestoreBounds;
-            clsSettings.Set("WindowBounds", r.X + "," + r.Y + "," + r.Width + "," + r.Height);
+            clsSettings.SetRectangle("WindowBounds", form.WindowState == FormWindowState.Normal ? form.Bounds : form.RestoreBounds);
             clsSettings.Set("WindowMaximized", form.WindowState == FormWindowState.Maximized ? "1" : "0");
         }
     }

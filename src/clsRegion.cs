@@ -14,19 +14,13 @@ namespace EbiEbi
         /// <summary>前回選んだ範囲。無い場合は null</summary>
         public static Rectangle? LoadLast()
         {
-            string[] parts = (clsSettings.Get(SETTING_KEY) ?? string.Empty).Split(',');
-            if (parts.Length != 4 || !parts.All(x => int.TryParse(x, out _)))
-                return null;
-
-            int[] v = parts.Select(int.Parse).ToArray();
-            if (v[2] <= 0 || v[3] <= 0)
-                return null;
-            return new Rectangle(v[0], v[1], v[2], v[3]);
+            Rectangle? rect = clsSettings.GetRectangle(SETTING_KEY);
+            return rect?.Width > 0 && rect?.Height > 0 ? rect : null;
         }
 
         public static void SaveLast(Rectangle rect)
         {
-            clsSettings.Set(SETTING_KEY, rect.X + "," + rect.Y + "," + rect.Width + "," + rect.Height);
+            clsSettings.SetRectangle(SETTING_KEY, rect);
         }
 
         /// <summary>

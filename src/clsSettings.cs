@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 
@@ -49,6 +51,20 @@ namespace EbiEbi
 
         public static int GetInt(string key, int defaultValue)
             => int.TryParse(Get(key), out int value) ? value : defaultValue;
+
+        /// <summary>「x,y,幅,高さ」の形で保存した矩形。無い・読めない場合は null</summary>
+        public static Rectangle? GetRectangle(string key)
+        {
+            string[] parts = (Get(key) ?? string.Empty).Split(',');
+            if (parts.Length != 4 || !parts.All(x => int.TryParse(x, out _)))
+                return null;
+
+            int[] v = parts.Select(int.Parse).ToArray();
+            return new Rectangle(v[0], v[1], v[2], v[3]);
+        }
+
+        public static void SetRectangle(string key, Rectangle rect)
+            => Set(key, rect.X + "," + rect.Y + "," + rect.Width + "," + rect.Height);
 
         private static Dictionary<string, string> ReadAll()
         {
