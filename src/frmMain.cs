@@ -2054,7 +2054,8 @@ namespace EbiEbi
 		{
 			try
 			{
-				Process.Start(path);
+				// 関連付けられたアプリで開く（.NET Core 以降は既定が false なので明示する）
+				Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
 			}
 			catch (Exception ex)
 			{

@@ -40,6 +40,7 @@ namespace EbiEbi
         private readonly Button m_btnDown;
         private readonly Button m_btnDel;
         private readonly TableLayoutPanel m_header;
+        private readonly ToolTip m_toolTip = new ToolTip();
         private Point m_dragStart;
         private bool m_dragArmed;
 
@@ -263,9 +264,9 @@ namespace EbiEbi
         }
 
         /// <summary>ヘッダーの操作ボタン（矢印・削除）の共通スタイル。Margin/Padding を詰めて作る。</summary>
-        private static Button MakeHeaderButton(string text, string tooltip)
+        private Button MakeHeaderButton(string text, string tooltip)
         {
-            return new Button
+            Button b = new Button
             {
                 Text = text,
                 Dock = DockStyle.Fill,
@@ -275,6 +276,8 @@ namespace EbiEbi
                 TabStop = false,
                 Font = new Font("Yu Gothic UI", 9f),
             };
+            m_toolTip.SetToolTip(b, tooltip);
+            return b;
         }
 
         private void TxtMemo_TextChanged(object sender, EventArgs e)
@@ -408,6 +411,7 @@ namespace EbiEbi
         {
             if (disposing && m_pic != null)
             {
+                m_toolTip.Dispose();
                 // The picture image is owned by this control. It is disposed and cleared before
                 // the base disposal runs.
                 if (m_pic.Image != null)
