@@ -108,14 +108,13 @@ namespace EbiEbi
                 Padding = new Padding(0),
                 Margin = new Padding(0),
             };
-            var header = m_header;
             // Columns are up, down, No (which takes the remaining width) and delete, in that
             // order.
-            header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Scaled(30)));
-            header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Scaled(30)));
-            header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Scaled(30)));
-            header.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+            m_header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Scaled(30)));
+            m_header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Scaled(30)));
+            m_header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            m_header.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Scaled(30)));
+            m_header.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 
             // Button text is empty because the arrow is painted in BtnArrow_Paint. An empty Tag
             // draws nothing until SetMoveArrows supplies a symbol.
@@ -141,10 +140,10 @@ namespace EbiEbi
             m_btnDel.ForeColor = Color.Crimson;
             m_btnDel.Click += (s, e) => DeleteRequested?.Invoke(this, EventArgs.Empty);
 
-            header.Controls.Add(m_btnUp,   0, 0);
-            header.Controls.Add(m_btnDown, 1, 0);
-            header.Controls.Add(m_lblNo,   2, 0);
-            header.Controls.Add(m_btnDel,  3, 0);
+            m_header.Controls.Add(m_btnUp,   0, 0);
+            m_header.Controls.Add(m_btnDown, 1, 0);
+            m_header.Controls.Add(m_lblNo,   2, 0);
+            m_header.Controls.Add(m_btnDel,  3, 0);
 
             // ── スクリーンショット ──
             m_pic = new PictureBox
@@ -201,7 +200,7 @@ namespace EbiEbi
             // The Fill picture is added first so the header, info and memo are docked around it.
             // The memo is added last and takes the very bottom, with the info label just above it.
             Controls.Add(m_pic);
-            Controls.Add(header);
+            Controls.Add(m_header);
             Controls.Add(m_lblInfo);
             Controls.Add(m_txtMemo);
 
