@@ -145,7 +145,7 @@ namespace EbiEbi
         {
             // Width 5000 in Pct means 100% of the available width, since the unit is fiftieths of
             // a percent. Border Size 4 is in eighths of a point, so each line is 0.5 pt.
-            TableProperties tblProps = new TableProperties(
+            return new TableProperties(
                 new TableWidth { Width = "5000", Type = TableWidthUnitValues.Pct },
                 new TableBorders(
                     new TopBorder { Val = BorderValues.Single, Size = 4 },
@@ -155,7 +155,6 @@ namespace EbiEbi
                     new InsideHorizontalBorder { Val = BorderValues.Single, Size = 4 },
                     new InsideVerticalBorder { Val = BorderValues.Single, Size = 4 }),
                 new TableLook { Val = "04A0" });
-            return tblProps;
         }
 
         // 列幅は設定に応じて可変（含める列の分だけ追加）。
