@@ -925,13 +925,12 @@ namespace EbiEbi
 
 			foreach (LayoutMode mode in LAYOUT_MENU_ITEMS)
 			{
-				LayoutMode captured = mode;
-				ToolStripMenuItem item = new ToolStripMenuItem(clsLayout.Display(captured))
+				ToolStripMenuItem item = new ToolStripMenuItem(clsLayout.Display(mode))
 				{
-					Tag = captured,
-					Checked = (captured == m_layoutSettings.Mode),
+					Tag = mode,
+					Checked = (mode == m_layoutSettings.Mode),
 				};
-				item.Click += delegate { SetLayoutMode(captured); };
+				item.Click += delegate { SetLayoutMode(mode); };
 				m_btnLayout.DropDownItems.Add(item);
 			}
 
